@@ -9,7 +9,6 @@ using Microsoft.Exchange.WebServices.Autodiscover;
 using Microsoft.Exchange.WebServices.Data;
 using SelraNia.EmailGateway.Logic.Tools;
 using SelraNia.EmailGateway.Logic.Email;
-using SelraNia.EmailGateway.Logic.Connection;
 using EmailMessage = SelraNia.EmailGateway.Logic.Email.EmailMessage;
 
 namespace SelraNia.EmailGateway.Protocols.Ews

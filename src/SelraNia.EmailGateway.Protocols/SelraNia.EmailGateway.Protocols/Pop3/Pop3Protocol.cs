@@ -7,13 +7,12 @@ using Rebex.Net;
 using Rebex.Mail;
 using SelraNia.EmailGateway.Logic.Tools;
 using SelraNia.EmailGateway.Logic.Email;
-using SelraNia.EmailGateway.Logic.Connection;
 
 namespace SelraNia.EmailGateway.Protocols.Pop3
 {
 	#region Pop3Protocol
 
-	internal class Pop3Protocol : EmailProtocol
+	public class Pop3Protocol : EmailProtocol
 	{
 		#region Private fields
 

@@ -132,6 +132,8 @@ namespace SelraNia.EmailGateway.Protocols.WebDav
 
         message.Uid = ParseMessageId(messageId);
         message.From = new RecipientInfo(fromEmail, fromName);
+        message.AddRecipients(this.ParseRecipients(to), false);
+        message.AddRecipients(this.ParseRecipients(cc), true);
         message.Body = body;
         message.Importance = ParseImportance(importance);
 
