@@ -110,7 +110,7 @@ namespace Microsoft.Exchange.WebServices.Data
 		internal void LoadHeaders()
 		{
 			this.InternetMessageHeaders = new InternetMessageHeaderCollection();
-			this.InternetMessageHeaders.AddRange(this.Message.Headers.Select(header => new InternetMessageHeader
+			this.InternetMessageHeaders.AddRange(this.Message.Headers.Concat(this.Message.Body.Headers).Select(header => new InternetMessageHeader
 			{
 				Name = header.Field,
 				Value = Encoding.UTF8.GetString(header.RawValue).Trim()
