@@ -33,13 +33,13 @@ namespace Rebex.Net
 	public class CertificateVerifier
 	{
 		/// <summary>
-		/// Accepts only a certificate the machine trusts, issued to the name asked for.
+		/// Accepts only a certificate the machine trusts, issued to the server's name, which must be the CommonName.
 		/// </summary>
 		public static readonly CertificateVerifier Default = new CertificateVerifier();
 
-		internal bool Verify(SslPolicyErrors errors)
+		internal bool Verify(SslPolicyErrors errors, string serverName, string commonName)
 		{
-			return errors == SslPolicyErrors.None;
+			return errors == SslPolicyErrors.None && string.Equals(serverName, commonName, StringComparison.OrdinalIgnoreCase);
 		}
 	}
 
@@ -82,7 +82,7 @@ namespace Rebex.Net
 		public void Connect(string serverName, int serverPort, TlsParameters parameters, Pop3Security security)
 		{
 			this.client.ServerCertificateValidationCallback = (sender, certificate, chain, errors) =>
-				parameters.CertificateVerifier.Verify(errors);
+				parameters.CertificateVerifier.Verify(errors, serverName, parameters.CommonName);
 			try
 			{
 				this.client.Connect(serverName, serverPort,
