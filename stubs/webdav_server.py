@@ -35,21 +35,21 @@ def attachments(message):
             yield part.get_filename(), part.get_payload(decode=True)
 
 
-def prop(message, url, ns, name):
-    if (ns, name) == (DAV, "href"):
-        return url
-    if ns == HEADER:
-        return str(message[name] or "")
+def props(message, url, wanted):
+    """The (namespace, name, value) of each wanted property of a message, its values computed once."""
     sender = message["from"].addresses[0] if message["from"] else None
     body = message.get_body(("html", "plain"))
-    return {
+    mail = {
         "subject": str(message["subject"] or ""),
         "from": addresses(message["from"]), "to": addresses(message["to"]), "cc": addresses(message["cc"]),
         "fromname": sender.display_name if sender else "", "fromemail": sender.addr_spec if sender else "",
         "htmldescription": body.get_content() if body else "",
         "importance": IMPORTANCE.get(str(message["importance"] or "normal").lower(), "1"),
         "hasattachment": "1" if any(attachments(message)) else "0",
-    }.get(name if ns == MAIL else None, "")
+    }
+    values = {(DAV, "href"): url}
+    values.update(((MAIL, name), value) for name, value in mail.items())
+    return [(ns, name, values.get((ns, name), str(message[name] or "") if ns == HEADER else "")) for ns, name in wanted]
 
 
 def multistatus(responses):
@@ -138,7 +138,7 @@ class Handler(BaseHTTPRequestHandler):
         for file in sorted(f for f in os.listdir(os.path.join(ROOT, folder)) if f.endswith(".eml")):
             url = self.url(os.path.join(folder, file))
             message = self.message(os.path.join(ROOT, folder, file))
-            responses.append((url, [(ns + ":", name, prop(message, url, ns + ":", name)) for ns, _, name in names]))
+            responses.append((url, props(message, url, [(ns + ":", name) for ns, _, name in names])))
         return multistatus(responses)
 
     def PROPFIND(self, path, part, full, body):
@@ -148,8 +148,8 @@ class Handler(BaseHTTPRequestHandler):
             return multistatus([(self.url(path + "/" + part), [(ns, name, data) for ns, name in wanted])])
         if os.path.isdir(full):
             return multistatus([(self.url(path + "/"), [])])
-        message = self.message(full)
-        return multistatus([(self.url(path), [(ns, name, prop(message, self.url(path), ns, name)) for ns, name in wanted])])
+        url = self.url(path)
+        return multistatus([(url, props(self.message(full), url, wanted))])
 
     def X_MS_ENUMATTS(self, path, part, full, body):
         return multistatus([(self.url(path + "/" + name), [(MAIL, "attachmentfilename", name)])
