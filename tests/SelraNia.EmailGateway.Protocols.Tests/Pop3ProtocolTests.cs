@@ -46,7 +46,8 @@ namespace SelraNia.EmailGateway.Protocols.Tests
       Assert.Equal(new[] { "Roe, Jane", "Bob" }, message.To.Select(r => r.Name));
       Assert.Equal("carol@selrania.test", message.CC.Single().Email);
       Assert.Equal("Quarterly report", message.Subject);
-      Assert.Equal("<body>Hello team,<br />the report is due on Friday.<br /></body>", message.Body);
+      Assert.Equal("<body>Hello team,<br />the report is due on Friday.<br />Questions to Jane &lt;jane.roe@selrania.test&gt; &amp; Bob.<br /></body>",
+        message.Body);
       Assert.Equal(EmailImportance.High, message.Importance);
 
       message = this.protocol.ReadMessage(list[1]);

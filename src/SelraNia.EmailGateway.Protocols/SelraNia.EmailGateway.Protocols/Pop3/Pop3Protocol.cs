@@ -60,6 +60,7 @@ namespace SelraNia.EmailGateway.Protocols.Pop3
 				catch (Exception ex)
 				{
 					LogTool.Instance.Error(string.Format("Failed to get attachment: {0}", displayName), ex);
+					throw;
 				}
 				finally
 				{
@@ -112,7 +113,7 @@ namespace SelraNia.EmailGateway.Protocols.Pop3
 				return text;
 			}
 
-			var htmlText = new StringBuilder(text);
+			var htmlText = new StringBuilder(System.Net.WebUtility.HtmlEncode(text));
 			htmlText.Insert(0, "<body>");
 			htmlText.Replace("\r\n", "<br />");
 			htmlText.Replace("\r", "<br />");

@@ -174,7 +174,7 @@ namespace SelraNia.EmailGateway.Protocols.WebDav
 
                     //~ 4. get the attachment by id
                     byte[] baAttachment = Convert.FromBase64String(this.ReadProperty(response.Clone(), Prefixes.Tag, Properties.x37010102, nsmgr));
-                    if (baAttachment != null)
+                    if (baAttachment.Length != 0)
                     {
                       attachment = new EmailAttachment(fileName, baAttachment);
                     }
