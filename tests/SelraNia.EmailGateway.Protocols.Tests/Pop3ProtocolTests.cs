@@ -18,6 +18,10 @@ namespace SelraNia.EmailGateway.Protocols.Tests
     public Pop3ProtocolTests()
     {
       Mailbox.Fill(Path.Combine(Mailbox.Served, "Maildir", "new"), Path.Combine(Mailbox.Served, "Maildir", "cur"));
+      foreach (string file in Directory.GetFiles(Path.Combine(Mailbox.Served, "Maildir"), "dovecot*"))
+      {
+        File.Delete(file);  // dovecot would keep the UIDs that it gave the same file names before
+      }
     }
 
     private void Connect(string password, params string[] properties)
