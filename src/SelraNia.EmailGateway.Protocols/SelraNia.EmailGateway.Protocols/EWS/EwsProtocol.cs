@@ -47,13 +47,13 @@ namespace SelraNia.EmailGateway.Protocols.Ews
 		private int ReadExchangeVersion()
 		{
 			int version;
-			int.TryParse(properties["mse"], out version);
+			int.TryParse(properties[PropertyNames.Mse], out version);
 			return version;
 		}
 
 		private TraceFlags ReadTraceFlags()
 		{
-			string[] flagNames = ReadProperty<string>("ewstraceflags", string.Empty)
+			string[] flagNames = ReadProperty<string>(PropertyNames.EwsTraceFlags, string.Empty)
 				.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 			TraceFlags traceFlags = 0;
 			foreach (string flagName in flagNames)
@@ -71,7 +71,7 @@ namespace SelraNia.EmailGateway.Protocols.Ews
 				{
 					if (_listener == null)
 					{
-						string path = ReadProperty<string>("ewstracepath", string.Empty);
+						string path = ReadProperty<string>(PropertyNames.EwsTracePath, string.Empty);
 						_listener = new EwsTraceListener(string.IsNullOrEmpty(path) ?
 							AppDomain.CurrentDomain.BaseDirectory : Environment.ExpandEnvironmentVariables(path));
 					}
@@ -128,7 +128,7 @@ namespace SelraNia.EmailGateway.Protocols.Ews
 						LogTool.Instance.DebugFormat("EWS internal connect to {0} \r\n", address);
 						_service = new ExchangeService(ConvertExchangeVersion(version));
 
-						bool traceEnabled = IsPropertyTrue("ewstraceenabled");
+						bool traceEnabled = IsPropertyTrue(PropertyNames.EwsTraceEnabled);
 						TraceFlags traceFlags = ReadTraceFlags();
 						LogTool.Instance.DebugFormat("EWS traceEnabled {0}, traceFlags: {1}", (traceEnabled ? "true" : "false"), (traceFlags != 0 ? "true" : "false"));
 

@@ -128,8 +128,8 @@ namespace SelraNia.EmailGateway.Protocols.Pop3
 
 		public void Pop3Connect()
 		{
-			int port = ReadProperty<int>("port", 110);
-			bool ssl = ReadProperty<bool>("ssl", false);
+			int port = ReadProperty<int>(PropertyNames.Port, 110);
+			bool ssl = ReadProperty<bool>(PropertyNames.Ssl, false);
 
 			pop3Client = new Rebex.Net.Pop3();
 			if (ssl)
