@@ -85,9 +85,9 @@ namespace SelraNia.EmailGateway.Protocols.WebDav
         XmlDocument doc = CreateXmlDocument(source.Text);
         XmlNamespaceManager nsmgr = CreateXmlNamespaceManager(doc);
 
-        XmlNodeList resonses = ReadMultiResponse(doc.DocumentElement, nsmgr);
+        XmlNodeList responses = ReadMultiResponse(doc.DocumentElement, nsmgr);
         
-        foreach (XmlNode response in resonses)
+        foreach (XmlNode response in responses)
         {
           var newResponse = response.Clone();
           var url = this.ReadProperty(newResponse, Prefixes.Dav, Properties.Href, nsmgr);
@@ -126,7 +126,7 @@ namespace SelraNia.EmailGateway.Protocols.WebDav
         string cc = this.ReadProperty(response, Prefixes.Mail, Properties.CC, nsmgr);
         string body = this.ReadProperty(response, Prefixes.Mail, Properties.HtmlDescription, nsmgr);
         string importance = this.ReadProperty(response, Prefixes.Mail, Properties.Importance, nsmgr);
-        string attX = this.ReadProperty(response, Prefixes.Mail, Properties.HasAttachment, nsmgr);
+        string hasAttachment = this.ReadProperty(response, Prefixes.Mail, Properties.HasAttachment, nsmgr);
         string fromName = this.ReadProperty(response, Prefixes.Mail, Properties.FromName, nsmgr);
         string fromEmail = this.ReadProperty(response, Prefixes.Mail, Properties.FromEmail, nsmgr);
 
@@ -137,7 +137,7 @@ namespace SelraNia.EmailGateway.Protocols.WebDav
         message.Body = body;
         message.Importance = ParseImportance(importance);
 
-        if (attX == "1")
+        if (hasAttachment == "1")
         {
           //~ 2 read attachments header
           source = WebDavHelper.Send(info.ID, this.credential, contentType, Methods.X_MS_ENUMATTS, cookies, null, null);
@@ -146,9 +146,9 @@ namespace SelraNia.EmailGateway.Protocols.WebDav
             doc = CreateXmlDocument(source.Text);
             nsmgr = CreateXmlNamespaceManager(doc);
 
-            XmlNodeList resonses = ReadMultiResponse(doc.DocumentElement, nsmgr);
+            XmlNodeList responses = ReadMultiResponse(doc.DocumentElement, nsmgr);
 
-            foreach (XmlNode res in resonses)
+            foreach (XmlNode res in responses)
             {
               var newRes = res.Clone();
               var url = this.ReadProperty(newRes, Prefixes.Dav, Properties.Href, nsmgr);
@@ -325,22 +325,22 @@ namespace SelraNia.EmailGateway.Protocols.WebDav
 
     protected List<RecipientInfo> ParseRecipients(string text)
     {
-      List<string> emailes = EmailParser.Parse(text, ',');
-      List<RecipientInfo> recipients = new List<RecipientInfo>(emailes.Count);
+      List<string> emails = EmailParser.Parse(text, ',');
+      List<RecipientInfo> recipients = new List<RecipientInfo>(emails.Count);
 
-      for (int i = 0; i < emailes.Count; i++)
+      for (int i = 0; i < emails.Count; i++)
       {
         int begin = -1;
         int end = -1;
 
         foreach (char tag in this.emailTags.Keys)
         {
-          begin = emailes[i].IndexOf(tag);
+          begin = emails[i].IndexOf(tag);
           if (begin != -1)
           {
             char @base = tag;
             char similar = emailTags[@base];
-            end = emailes[i].IndexOf(similar);
+            end = emails[i].IndexOf(similar);
             break;
           }
         }
@@ -350,8 +350,8 @@ namespace SelraNia.EmailGateway.Protocols.WebDav
           throw new ArgumentException(string.Format("Unexpected email adderss format: '{0}'.", text));
         }
 
-        string displayName = emailes[i].Substring(0, begin).Trim().Trim('"');
-        string email = emailes[i].Substring(begin + 1, end - begin - 1).Trim();
+        string displayName = emails[i].Substring(0, begin).Trim().Trim('"');
+        string email = emails[i].Substring(begin + 1, end - begin - 1).Trim();
       
         recipients.Add(new RecipientInfo(email, displayName));
       }

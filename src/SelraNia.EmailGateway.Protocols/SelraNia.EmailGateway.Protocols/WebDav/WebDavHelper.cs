@@ -59,16 +59,16 @@ namespace SelraNia.EmailGateway.Protocols.WebDav
         stream.Write(data, 0, data.Length);
         stream.Close();
 
-        HttpWebResponse o = (HttpWebResponse)request.GetResponse();
+        HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
-        result = (o.Cookies.Count >= 2);
+        result = (response.Cookies.Count >= 2);
         cookies = new CookieContainer();
-        foreach (Cookie cookie in o.Cookies)
+        foreach (Cookie cookie in response.Cookies)
         {
           LogTool.Instance.DebugFormat("Login cookie: {0}.", cookie.Name);
           cookies.Add(cookie);
         }
-        o.Close();
+        response.Close();
         stream.Dispose();
       }
       catch (Exception ex)
