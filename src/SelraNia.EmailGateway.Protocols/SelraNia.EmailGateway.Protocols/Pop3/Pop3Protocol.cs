@@ -79,8 +79,7 @@ namespace SelraNia.EmailGateway.Protocols.Pop3
 		{
 			EmailImportance importance = EmailImportance.Normal;
 
-			MailPriority priority = mailMessage.Priority;
-			switch (priority)
+			switch (mailMessage.Priority)
 			{
 				case MailPriority.Low:
 					importance = EmailImportance.Low; break;

@@ -338,9 +338,7 @@ namespace SelraNia.EmailGateway.Protocols.WebDav
           begin = emails[i].IndexOf(tag);
           if (begin != -1)
           {
-            char @base = tag;
-            char similar = emailTags[@base];
-            end = emails[i].IndexOf(similar);
+            end = emails[i].IndexOf(this.emailTags[tag]);
             break;
           }
         }
