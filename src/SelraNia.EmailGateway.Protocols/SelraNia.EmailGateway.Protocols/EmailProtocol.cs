@@ -39,7 +39,7 @@ namespace SelraNia.EmailGateway.Protocols
     /// </summary>
     protected abstract bool InternalCreateFolder(string path);
     /// <summary>
-    /// Just run move cpde.
+    /// Just run move code.
     /// </summary>
     protected abstract bool InternalMoveMessage(IEmailInfo info, string path, out string location);
     /// <summary>

@@ -29,7 +29,7 @@ namespace SelraNia.EmailGateway.Protocols.Ews
 		}
 
 		/// <summary>
-		/// As a workaround, EWS truncates a long subject if neccessary in response.
+		/// As a workaround, EWS truncates a long subject if necessary in response.
 		/// </summary>
 		public static bool IsSubjectTruncated(string subject)
 		{

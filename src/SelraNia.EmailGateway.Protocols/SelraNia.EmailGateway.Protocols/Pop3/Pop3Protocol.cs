@@ -123,7 +123,7 @@ namespace SelraNia.EmailGateway.Protocols.Pop3
 
 		#endregion
 
-		#region Public methodss
+		#region Public methods
 
 		public void Pop3Connect()
 		{
